@@ -262,6 +262,7 @@ namespace MediaManager.EF
 		{
 			if (items.Count == 0)
 				return;
+			Validate(items);
 
 			ColumnInfo autoIncrementColumn = null;
 			if (!InhibitAutoIncrement)
@@ -325,6 +326,7 @@ namespace MediaManager.EF
 		{
 			if (items.Count == 0)
 				return;
+			Validate(items);
 
 			Connection.Open();
 			try
@@ -359,6 +361,14 @@ namespace MediaManager.EF
 			{
 				Connection.Close();
 			}
+		}
+
+		private void Validate(List<T> items)
+		{
+			foreach (var item in items)
+				foreach (var column in columnsMap.Values)
+					if (!column.Validate(item, out var message))
+						throw new DbEntityValidationException(message);
 		}
 
 		protected void RemoveRangeInternal(List<T> items)

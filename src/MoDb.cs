@@ -39,7 +39,7 @@ namespace MediaManager.EF
         {
             get
             {
-                return MoSettings.Instance.AppDataFolder + "\\modb.sqlite";
+                return Path.Combine(MoSettings.Instance.AppDataFolder, "modb.sqlite");
             }
         }
         public MoDb()
@@ -78,7 +78,7 @@ namespace MediaManager.EF
                     {
                         Initial.ShouldMigrateFrom2021 = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
                     }
-                    catch (Exception) { }
+                    catch (Exception) { Initial.ShouldMigrateFrom2021 = false; }
                     finally
                     {
                         conn.Close();

@@ -97,6 +97,7 @@ namespace MediaManager.EF
                 var oldFileInfo = new FileInfo(OldFilePath);
                 OnImportOldData(oldFileInfo.FullName);
                 //backup old data
+                Directory.CreateDirectory(Path.Combine(MoSettings.Instance.AppDataFolder, "backup"));
                 oldFileInfo.CopyTo(Path.Combine(MoSettings.Instance.AppDataFolder, "backup", $"modb_{DateTime.Now:yyyyMMdd HHmmss}"));
                 oldFileInfo.Delete();
                 if(oldFileInfo.Directory.GetFiles().Length == 0)

@@ -1,0 +1,10 @@
+namespace MediaManager.Utils
+{
+    public static class DataConverter
+    {
+        public static TormeraItems.SourceType IntToSourceType(int value)
+        {
+            return (TormeraItems.SourceType)value;
+        }
+    }
+}
