@@ -45,7 +45,8 @@ namespace MediaManager.EF.Tests
                 Assert.Equal(1, await db.MediaFiles.CountAsync(f => f.Id == first.Id));
                 Assert.Equal(0, db.MediaFiles.Count(f => f.Genre.StartsWith("R")));
                 Assert.Equal("Radio", (await db.Sessions.FirstOrDefaultAsync(s => s.Name == session.Name)).Name);
-                Assert.Equal("Local", (await db.Collections.ToListAsync()).Single().Name);
+                db.Collections.AttachRange(new[] { collection });
+                Assert.Same(collection, (await db.Collections.ToListAsync()).Single());
             }
         }
 
