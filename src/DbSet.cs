@@ -85,13 +85,12 @@ namespace MediaManager.EF
             List<T> remove = itemsToRemove.Values.ToList();
             List<T> update = itemsToUpdate.ToList();
 
-            itemsToAdd.Clear();
-            itemsToRemove.Clear();
-            itemsToUpdate.Clear();
-
             InsertRangeInternal(add);
+            itemsToAdd.Clear();
             UpdateRangeInternal(update);
+            itemsToUpdate.Clear();
             RemoveRangeInternal(remove);
+            itemsToRemove.Clear();
         }
 
         #endregion

@@ -268,7 +268,7 @@ namespace MediaManager.EF
 			if (!InhibitAutoIncrement)
 				foreach (var column in keyColumns)
 					if (column.PropertyType == typeof(int) || column.PropertyType == typeof(long))
-						if (items.Any(i => Convert.ToInt32(column.GetValue(i)) == 0))
+						if (items.Any(i => Convert.ToInt64(column.GetValue(i)) == 0))
 						{
 							if (autoIncrementColumn == null)
 								autoIncrementColumn = column;
@@ -282,8 +282,8 @@ namespace MediaManager.EF
 			{
 				using (var transaction = Connection.BeginTransaction())
 				{
-					var command = Connection.CreateCommand();
-					var insertColumns = columnsMap.Values.Where(c => c != autoIncrementColumn).ToList();
+					using var command = Connection.CreateCommand();
+					var insertColumns = columnsMap.Values.ToList();
 					command.CommandText =
 						"INSERT INTO " + TableName + " ("
 						+ string.Join(", ", insertColumns)
@@ -291,27 +291,25 @@ namespace MediaManager.EF
 						+ string.Join(", ", insertColumns.Select(c => string.Format("@{0}", c)))
 						+ ")";
 					var parameters = insertColumns.ToDictionary(c => c, c => command.Parameters.Add(string.Format("@{0}", c), c.DbType));
+					var ids = new List<long>(items.Count);
 					foreach (var item in items)
 					{
+						// an empty auto increment key is inserted as NULL, so SQLite generates it
 						foreach (var columnInfo in insertColumns)
-							parameters[columnInfo].Value = columnInfo.GetValue(item);
+							parameters[columnInfo].Value = columnInfo == autoIncrementColumn && Convert.ToInt64(columnInfo.GetValue(item)) == 0 ? null : columnInfo.GetValue(item);
 
 						command.ExecuteNonQuery();
+						ids.Add(Connection.LastInsertRowId);
 					}
-
-					// get last id
-					var lastId = Connection.LastInsertRowId;
 
 					transaction.Commit();
-					command.Dispose();
 
 
-					// set auto increment ids
+					// set auto increment ids of the items with an empty key
 					if (autoIncrementColumn != null)
-					{
-						long firstId = lastId - items.Count + 1;
-						items.ForEach(i => autoIncrementColumn.SetValue(i, firstId++));
-					}
+						for (int i = 0; i < items.Count; i++)
+							if (Convert.ToInt64(autoIncrementColumn.GetValue(items[i])) == 0)
+								autoIncrementColumn.SetValue(items[i], ids[i]);
 
 					items.ForEach(OnItemInserted);
 				}
@@ -333,7 +331,7 @@ namespace MediaManager.EF
 			{
 				using (var transaction = Connection.BeginTransaction())
 				{
-					var command = Connection.CreateCommand();
+					using var command = Connection.CreateCommand();
 					var allColumns = columnsMap.Values.ToList();
 					var keyColumns = this.keyColumns;
 					var valueColumns = allColumns.Except(keyColumns).ToList();
@@ -352,7 +350,6 @@ namespace MediaManager.EF
 					}
 
 					transaction.Commit();
-					command.Dispose();
 
 					items.ForEach(OnItemModified);
 				}
@@ -381,7 +378,7 @@ namespace MediaManager.EF
 			{
 				using (var transaction = Connection.BeginTransaction())
 				{
-					var command = Connection.CreateCommand();
+					using var command = Connection.CreateCommand();
 					var keyColumns = this.keyColumns;
 					command.CommandText =
 						"DELETE FROM " + TableName + " WHERE "
@@ -396,7 +393,6 @@ namespace MediaManager.EF
 					}
 
 					transaction.Commit();
-					command.Dispose();
 
 					items.ForEach(OnItemRemoved);
 				}

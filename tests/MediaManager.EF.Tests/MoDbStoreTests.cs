@@ -57,16 +57,19 @@ namespace MediaManager.EF.Tests
             var blueOfA = new Album { Name = "Blue", Artist = "A" };
             var blueOfB = new Album { Name = "Blue", Artist = "B" };
             var stream = new ACStreamStorage { StreamId = Guid.NewGuid() };
+            var numbered = new Collection { Id = 5, DeviceId = "PC" };
+            var unnumbered = new Collection { DeviceId = "PC" };
             using (var db = new MoDb())
             {
                 db.Albums.AddRange(new[] { blueOfA, blueOfB });
                 db.Artists.AddRange(new[] { new Artist { Name = "A", ExpirationTimeTicks = 5 } });
                 db.ACStreamStorages.AddRange(new[] { stream });
+                db.Collections.AddRange(new[] { unnumbered, numbered });
                 db.VideoInfos.AddRange(new[] { new VideoInfo { MediaFileId = 7, Subtitles = "en" } });
                 db.OtherFiles.InhibitAutoIncrement = true;
                 db.OtherFiles.AddRange(new[] { new OtherFile { Path = "x.txt" } });
                 db.SaveChanges();
-                Assert.Equal(1, stream.Id);
+                Assert.Equal((1, 5), (stream.Id, numbered.Id));
 
                 blueOfB.Uid = "u";
                 db.Albums.UpdateRange(new[] { blueOfB });
@@ -79,6 +82,7 @@ namespace MediaManager.EF.Tests
                 Assert.Equal(("Blue", "B", "u"), (album.Name, album.Artist, album.Uid));
                 Assert.Equal(5, db.Artists.FirstOrDefault(a => a.Name == blueOfA.Artist).ExpirationTimeTicks);
                 Assert.Equal(stream.StreamId, db.ACStreamStorages.ToList().Single().StreamId);
+                Assert.Equal(new[] { unnumbered.Id, 5 }.OrderBy(id => id), db.Collections.ToList().Select(c => c.Id).OrderBy(id => id));
                 Assert.Equal("en", db.VideoInfos.ToList().Single(v => v.MediaFileId == 7).Subtitles);
                 Assert.Equal(0, db.OtherFiles.ToList().Single().Id);
             }
@@ -93,8 +97,14 @@ namespace MediaManager.EF.Tests
             {
                 db.MediaFiles.AddRange(new[] { new MediaFile { Path = "b.mp3" }, new MediaFile() });
                 Assert.Equal("The Path value cannot be null", Assert.Throws<DbEntityValidationException>(() => db.SaveChanges()).Message);
+            }
+            using (var db = new MoDb())
+            {
                 db.Genres.AddRange(new[] { new Genre { Name = "Jazz" }, new Genre { Name = new string('x', 257) } });
                 Assert.Throws<DbEntityValidationException>(() => db.SaveChanges());
+            }
+            using (var db = new MoDb())
+            {
                 db.MediaFiles.AddRange(new[] { file });
                 db.SaveChanges();
                 file.Path = null;
