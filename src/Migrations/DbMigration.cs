@@ -27,33 +27,32 @@ namespace MediaManager.EF.Migrations
         {
             // Activator needs a parameterless constructor on each subclass. Example: with a
             // current version of 1.0, only the 1.1 migration passes the filter.
-            var newMigartions = Assembly.GetExecutingAssembly().GetTypes()
+            var newMigrations = Assembly.GetExecutingAssembly().GetTypes()
                 .Where( t => !t.IsAbstract && typeof (DbMigration).IsAssignableFrom( t ) )
                 .Select( t => Activator.CreateInstance( t ) as DbMigration )
                 .Where( m => m.Version > currentVersion )
                 .OrderBy( m => m.Version ).ToList();
-            newMigartions.ForEach( m => m.Context = context );
-            return newMigartions;
+            newMigrations.ForEach( m => m.Context = context );
+            return newMigrations;
         }
 
         public void Up()
         {
             LogHelper.Logger.Info( $"Database: Running up migration {Version} ({Name})" );
 
-            var c = Connection;
-            c.Open();
+            Connection.Open();
             try
             {
                 // Disposing the transaction without Commit rolls it back, so an exception from
                 // OnUp leaves the database as it was.
-                using( var t = c.BeginTransaction() )
+                using( var t = Connection.BeginTransaction() )
                 {
                     OnUp();
                     t.Commit();
                 }
             } finally
             {
-                c.Close();
+                Connection.Close();
             }
         }
 
