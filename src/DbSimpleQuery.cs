@@ -333,7 +333,6 @@ namespace MediaManager.EF
 				{
 					using var command = Connection.CreateCommand();
 					var allColumns = columnsMap.Values.ToList();
-					var keyColumns = this.keyColumns;
 					var valueColumns = allColumns.Except(keyColumns).ToList();
 					command.CommandText =
 						"UPDATE " + TableName + " SET "
@@ -379,7 +378,6 @@ namespace MediaManager.EF
 				using (var transaction = Connection.BeginTransaction())
 				{
 					using var command = Connection.CreateCommand();
-					var keyColumns = this.keyColumns;
 					command.CommandText =
 						"DELETE FROM " + TableName + " WHERE "
 						+ string.Join(" AND ", keyColumns.Select(c => string.Format("{0} = @{1}", c, c)));
@@ -436,7 +434,6 @@ namespace MediaManager.EF
 
 		protected object GetKey(T item)
 		{
-			var keyColumns = this.keyColumns;
 			switch (keyColumns.Count)
 			{
 				case 1: return keyColumns[0].GetValue(item);
