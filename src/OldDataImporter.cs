@@ -174,7 +174,7 @@ namespace MediaManager.EF
                     s.Name = "Unknown Session";
                 Sessions.Add(s);
             }
-            var collsById = Collections.ToDictionary(c => c.DeviceId, c => c);
+            var collsByDeviceId = Collections.ToDictionary(c => c.DeviceId, c => c);
             foreach (DataRow fileRow in fileRows.Rows)
             {
                 try
@@ -182,7 +182,7 @@ namespace MediaManager.EF
                     var f = CreateMediaFile(fileRow);
                     if (f == null)
                         continue;
-                    f.Collection = collsById[fileRow["FT_COLL_ID"] as string];
+                    f.Collection = collsByDeviceId[fileRow["FT_COLL_ID"] as string];
                     MediaFiles.Add(f);
                 }
                 catch (Exception x)
