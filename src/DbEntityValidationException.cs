@@ -6,7 +6,7 @@ namespace MediaManager.EF
     [Serializable]
     public class DbEntityValidationException : Exception
     {
-        #region consructors
+        #region constructors
 
         public DbEntityValidationException() { }
 
