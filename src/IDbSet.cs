@@ -1,6 +1,3 @@
-/*
- * Declares an interface whose only member is a parameterless SaveChanges.
- */
 namespace MediaManager.EF
 {
     public interface IDbSet
